@@ -1,9 +1,7 @@
 using CysaRio.Helpers.Data;
 using CysaRio.Helpers.PortalLogic.Options;
 using CysaRio.Helpers.PortalLogic.Persistence;
-using CysaRio.Helpers.PortalLogic.Persistence.DataObjects;
 using CysaRio.Helpers.PortalLogic.Providers;
-using CysaRio.Helpers.PortalLogic.Repositories;
 using CysaRio.Helpers.PortalLogic.Services;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;

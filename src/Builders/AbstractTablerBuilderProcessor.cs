@@ -71,6 +71,23 @@ namespace CysaRio.Helpers.PortalLogic.Builders
 
         protected abstract string CreateTableQuery();
 
+        /// <summary>
+        /// Creates the schema when it is missing, then the table with every required column and the
+        /// given table constraints.
+        /// </summary>
+        protected string TableCreationScript(string constraints)
+        {
+            string schema = EscapeIdentifier(tableSchema);
+            string columns = string.Join(",\n    ", GetRequiredColumns().Select(column => $"[{EscapeIdentifier(column.Key)}] {column.Value}"));
+
+            return @$"
+            IF SCHEMA_ID('{schema.Replace("'", "''")}') IS NULL
+                EXEC('CREATE SCHEMA [{schema.Replace("'", "''")}]');
+            CREATE TABLE [{schema}].[{EscapeIdentifier(tableName)}] (
+    {columns},
+    {constraints})";
+        }
+
         protected virtual void CompareAndAddMissingColumns()
         {
             Dictionary<string, string> existingColumns = GetExistingColumns();

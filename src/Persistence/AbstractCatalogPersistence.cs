@@ -22,7 +22,7 @@ namespace CysaRio.Helpers.PortalLogic.Persistence
 
         public List<T> GetCatalog<T>(Func<DataTable> layerMethod, Func<DataRow, T> builderMethod, string key) where T : ICatalogItem
         {
-            string cacheKey = WrapKey(key);
+            string cacheKey = key;
 
             List<T> cached = FromCache<List<T>>(cacheKey);
 

@@ -28,7 +28,7 @@ namespace CysaRio.Helpers.PortalLogic.Persistence
 
         public List<T> GetCatalog<T>(Func<DataTable> layerMethod, Func<DataRow, T> builderMethod, string key) where T : ICatalogItem
         {
-            string cacheKey = WrapKey(key);
+            string cacheKey = key;
 
             // A cache hit returns the stored list itself, so callers share one instance and
             // changes to it persist.

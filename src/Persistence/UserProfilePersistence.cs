@@ -353,9 +353,9 @@ public class UserProfilePersistence : AbstractPersistence, IUserProfilePersisten
         Provider.DeleteUser(userId);
     }
 
-    public int CheckForDuplicateLogin(string login, int? userId)
+    public int CheckForDuplicateLogin(string loginName, int? userId)
     {
-        return (int)Provider.CheckForDuplicateLogin(login, userId);
+        return (int)Provider.CheckForDuplicateLogin(loginName, userId);
     }
 
     public IApplicationUser? SelectUserByCredentials(string login, string password)

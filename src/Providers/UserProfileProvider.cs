@@ -244,7 +244,7 @@ namespace CysaRio.Helpers.PortalLogic.Providers
 		/// <summary>
 		/// Either login or userId may be given; a null userId is passed through to the query as is.
 		/// </summary>
-		public void ClearLockout(string login, int? userId)
+		public void ClearLockout(string? login = null, int? userId = null)
 		{
 			using var cmd = NewQuery(queryBuilder.ClearLockout());
 			AddParameter(cmd, "@Login", SqlDbType.VarChar, login);

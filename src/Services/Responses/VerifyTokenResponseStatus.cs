@@ -1,0 +1,8 @@
+namespace CysaRio.Helpers.PortalLogic.Services.Responses;
+
+public enum VerifyTokenResponseStatus
+{
+    Success,
+    Failure,
+    Expired,
+}
