@@ -581,7 +581,7 @@ public sealed class SqlEngine(Database database, Session session, Dictionary<str
                 int position = database.Schemas.ToList().FindIndex(s => s.Equals(schema, StringComparison.OrdinalIgnoreCase));
                 return position < 0 ? null : position + 1;
             case "HASHBYTES": return HashBytes(Argument(0)?.ToString(), Argument(1), StaticType(arguments[1], scope));
-            case "DATEADD": return DateAdd(((ColumnReferenceExpression)arguments[0]).MultiPartIdentifier.Identifiers[^1].Value, Argument(1), Argument(2));
+            case "DATEADD": return DateAdd(arguments[0].ScriptTokenStream[arguments[0].FirstTokenIndex].Text, Argument(1), Argument(2));
             case "COUNT" when scope.Group != null:
                 bool star = arguments[0] is ColumnReferenceExpression { ColumnType: ColumnType.Wildcard };
                 return scope.Group.Count(row => star || Eval(arguments[0], row) != null);

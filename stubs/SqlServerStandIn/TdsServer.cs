@@ -217,6 +217,10 @@ internal sealed class TdsConnection(NetworkStream stream, Database database)
         {
             error = e;
         }
+        catch (Exception e)
+        {
+            error = new SqlError(50000, $"The SQL Server stand-in failed: {e.Message}");
+        }
         foreach (var output in outputs)
         {
             if (output is ResultSet result)
