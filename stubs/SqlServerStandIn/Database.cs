@@ -120,7 +120,7 @@ public static class Values
         {
             switch (type)
             {
-                case "int" or "smallint" or "tinyint":
+                case "int":
                     return value is string s ? int.Parse(s.Trim(), CultureInfo.InvariantCulture) : System.Convert.ToInt32(value is decimal d ? decimal.Truncate(d) : value, CultureInfo.InvariantCulture);
                 case "bigint":
                     return value is string t ? long.Parse(t.Trim(), CultureInfo.InvariantCulture) : System.Convert.ToInt64(value is decimal e ? decimal.Truncate(e) : value, CultureInfo.InvariantCulture);
@@ -128,22 +128,18 @@ public static class Values
                     return value is string u ? decimal.Parse(u.Trim(), CultureInfo.InvariantCulture) : System.Convert.ToDecimal(value, CultureInfo.InvariantCulture);
                 case "bit":
                     return value is string v ? v.Trim() switch { "1" => true, "0" => false, _ => bool.Parse(v.Trim()) } : System.Convert.ToDecimal(value) != 0;
-                case "varchar" or "nvarchar" or "char" or "nchar":
+                case "varchar" or "nvarchar":
                     return value switch
                     {
-                        byte[] bytes => System.Text.Encoding.Latin1.GetString(bytes),
-                        DateTimeOffset offset => offset.ToString("yyyy-MM-dd HH:mm:ss.fffffff zzz", CultureInfo.InvariantCulture),
-                        DateTime dateTime => dateTime.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture),
                         bool flag => flag ? "1" : "0",
                         IFormattable formattable => formattable.ToString(null, CultureInfo.InvariantCulture),
                         _ => value.ToString(),
                     };
-                case "varbinary" or "binary":
+                case "varbinary":
                     return value switch
                     {
                         byte[] bytes => bytes,
                         string text => System.Text.Encoding.Latin1.GetBytes(text),
-                        int number => BitConverter.GetBytes(number).Reverse().ToArray(),
                         _ => throw new FormatException(),
                     };
                 case "uniqueidentifier":
@@ -156,7 +152,7 @@ public static class Values
                         string text => DateTimeOffset.Parse(text, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal),
                         _ => throw new FormatException(),
                     };
-                case "datetime" or "datetime2" or "date" or "smalldatetime":
+                case "datetime" or "datetime2":
                     return value switch
                     {
                         DateTime => value,

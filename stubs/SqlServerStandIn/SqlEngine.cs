@@ -471,7 +471,6 @@ public sealed class SqlEngine(Database database, Session session, Dictionary<str
         ColumnReferenceExpression column => Resolve(column, scope).Column.Type,
         VariableReference variable => Var(variable.Name).Type,
         ConvertCall convert => TypeName(convert.DataType),
-        CastCall cast => TypeName(cast.DataType),
         ParenthesisExpression inner => StaticType(inner.Expression, scope),
         StringLiteral literal => literal.IsNational ? "nvarchar" : "varchar",
         FunctionCall call when call.FunctionName.Value.Equals("ISNULL", StringComparison.OrdinalIgnoreCase) => StaticType(call.Parameters[0], scope),
@@ -498,21 +497,15 @@ public sealed class SqlEngine(Database database, Session session, Dictionary<str
     {
         NullLiteral => null,
         IntegerLiteral integer => int.TryParse(integer.Value, out int small) ? (object)small : long.Parse(integer.Value, CultureInfo.InvariantCulture),
-        NumericLiteral number => decimal.Parse(number.Value, CultureInfo.InvariantCulture),
         StringLiteral text => text.Value,
         VariableReference variable => Var(variable.Name).Value,
         ColumnReferenceExpression column => Resolve(column, scope).Value,
         ParenthesisExpression inner => Eval(inner.Expression, scope),
         UnaryExpression { UnaryExpressionType: UnaryExpressionType.Negative } negative => Arithmetic(BinaryExpressionType.Subtract, 0, Eval(negative.Expression, scope)),
-        UnaryExpression { UnaryExpressionType: UnaryExpressionType.Positive } positive => Eval(positive.Expression, scope),
         BinaryExpression binary => Arithmetic(binary.BinaryExpressionType, Eval(binary.FirstExpression, scope), Eval(binary.SecondExpression, scope)),
         FunctionCall call => Call(call, scope),
         ConvertCall convert when convert.Style == null => Values.ConvertTo(Eval(convert.Parameter, scope), TypeName(convert.DataType)),
-        CastCall cast => Values.ConvertTo(Eval(cast.Parameter, scope), TypeName(cast.DataType)),
         SimpleCaseExpression simple => Case(simple, scope),
-        SearchedCaseExpression searched => searched.WhenClauses.FirstOrDefault(when => Test(when.WhenExpression, scope) == true) is { } match
-            ? Eval(match.ThenExpression, scope)
-            : searched.ElseExpression == null ? null : Eval(searched.ElseExpression, scope),
         _ => throw Unsupported(expression),
     };
 
@@ -572,7 +565,6 @@ public sealed class SqlEngine(Database database, Session session, Dictionary<str
         {
             case "ISNULL": return Argument(0) ?? Argument(1);
             case "GETUTCDATE": return DateTime.UtcNow;
-            case "GETDATE": return DateTime.Now;
             case "SYSDATETIMEOFFSET": return DateTimeOffset.Now;
             case "NEWID": return Guid.NewGuid();
             case "SCOPE_IDENTITY": return session.ScopeIdentity;
@@ -603,14 +595,11 @@ public sealed class SqlEngine(Database database, Session session, Dictionary<str
     {
         if (value == null) return null;
         byte[] bytes = value is string text
-            ? (type is "varchar" or "char" ? Encoding.Latin1 : Encoding.Unicode).GetBytes(text)
+            ? (type == "varchar" ? Encoding.Latin1 : Encoding.Unicode).GetBytes(text)
             : (byte[])Values.ConvertTo(value, "varbinary")!;
         return algorithm?.ToUpperInvariant() switch
         {
             "SHA2_512" => SHA512.HashData(bytes),
-            "SHA2_256" => SHA256.HashData(bytes),
-            "SHA1" => SHA1.HashData(bytes),
-            "MD5" => MD5.HashData(bytes),
             _ => null,
         };
     }
@@ -622,13 +611,7 @@ public sealed class SqlEngine(Database database, Session session, Dictionary<str
         var offset = date is DateTimeOffset given ? given : new DateTimeOffset((DateTime)Values.ConvertTo(date, "datetime2")!, TimeSpan.Zero);
         offset = part.ToLowerInvariant() switch
         {
-            "year" or "yy" or "yyyy" => offset.AddYears(n),
-            "month" or "mm" or "m" => offset.AddMonths(n),
-            "day" or "dd" or "d" => offset.AddDays(n),
-            "hour" or "hh" => offset.AddHours(n),
             "minute" or "mi" or "n" => offset.AddMinutes(n),
-            "second" or "ss" or "s" => offset.AddSeconds(n),
-            "millisecond" or "ms" => offset.AddMilliseconds(n),
             _ => throw new SqlError(155, $"'{part}' is not a recognized dateadd option."),
         };
         return date is DateTimeOffset ? offset : DateTime.SpecifyKind(offset.DateTime, ((DateTime)Values.ConvertTo(date, "datetime2")!).Kind);

@@ -98,6 +98,11 @@ internal sealed class TdsConnection(NetworkStream stream, Database database)
         while (true)
         {
             if (!ReadExactly(header)) return null;
+            if (payload.Length == 0 && (header[1] & 0x18) != 0)
+            {
+                // A pooled connection handed out again asks for a reset: the session starts afresh.
+                session.ScopeIdentity = null;
+            }
             var body = new byte[BinaryPrimitives.ReadUInt16BigEndian(header.AsSpan(2)) - 8];
             if (!ReadExactly(body)) return null;
             payload.Write(body);
@@ -286,15 +291,13 @@ internal sealed class TokenReader(byte[] data, int position)
             {
                 byte size = Byte();
                 byte[] value = Bytes(Byte());
-                string name = size switch { 1 => "tinyint", 2 => "smallint", 4 => "int", _ => "bigint" };
-                return (name, value.Length switch
+                object? number = value.Length switch
                 {
                     0 => null,
-                    1 => (int)value[0],
-                    2 => (int)BinaryPrimitives.ReadInt16LittleEndian(value),
                     4 => BinaryPrimitives.ReadInt32LittleEndian(value),
                     _ => BinaryPrimitives.ReadInt64LittleEndian(value),
-                });
+                };
+                return (size == 4 ? "int" : "bigint", number);
             }
             case 0x68:
             {
@@ -308,15 +311,13 @@ internal sealed class TokenReader(byte[] data, int position)
                 byte[] value = Bytes(Byte());
                 return ("uniqueidentifier", value.Length == 0 ? null : new Guid(value));
             }
-            case 0xE7 or 0xA7 or 0xEF or 0xAF or 0xA5 or 0xAD:
+            case 0xE7 or 0xA7:
             {
                 ushort maxLength = UShort();
-                if (type is not (0xA5 or 0xAD)) Bytes(5);
+                Bytes(5);
                 byte[]? value = maxLength == 0xFFFF ? PartiallyLengthPrefixed() : VarBytes();
-                string name = type switch { 0xE7 => "nvarchar", 0xEF => "nchar", 0xA7 => "varchar", 0xAF => "char", 0xA5 => "varbinary", _ => "binary" };
-                object? decoded = value == null || type is 0xA5 or 0xAD ? value
-                    : type is 0xE7 or 0xEF ? Encoding.Unicode.GetString(value) : Encoding.Latin1.GetString(value);
-                return (name, decoded);
+                var encoding = type == 0xE7 ? Encoding.Unicode : Encoding.Latin1;
+                return (type == 0xE7 ? "nvarchar" : "varchar", value == null ? null : encoding.GetString(value));
             }
             default:
                 throw new IOException($"The SQL Server stand-in does not read parameters of TDS type 0x{type:X2}.");
@@ -430,11 +431,11 @@ internal sealed class TokenWriter
     {
         "bigint" => "bigint",
         "bit" => "bit",
-        "varbinary" or "binary" => "varbinary",
+        "varbinary" => "varbinary",
         "uniqueidentifier" => "uniqueidentifier",
         "datetimeoffset" => "datetimeoffset",
-        "datetime" or "datetime2" or "date" or "smalldatetime" => "datetime2",
-        "varchar" or "nvarchar" or "char" or "nchar" => values.Any(v => v is string s && s.Length > 4000) ? "nvarchar(max)" : "nvarchar",
+        "datetime" or "datetime2" => "datetime2",
+        "varchar" or "nvarchar" => values.Any(v => v is string s && s.Length > 4000) ? "nvarchar(max)" : "nvarchar",
         _ => "int",
     };
 
