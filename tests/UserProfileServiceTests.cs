@@ -40,6 +40,24 @@ public class UserProfileServiceTests(PortalFixture portal)
         Assert.Equal(1, service.GetUserCount(Request(client)).ResponseData);
     }
 
+    [Theory]
+    [InlineData("MinimumCharacters", "8", "Ab1#xyz", false)]
+    [InlineData("RequiredCharacterTypes", "4", "Abcdef12", false)]
+    [InlineData("RequiredCharacterTypes", "4", "Abcdef1#", true)]
+    [InlineData("RequireUppercase", "true", "abcdef12", false)]
+    [InlineData("RequireLowercase", "true", "ABCDEF12", false)]
+    [InlineData("RequireNumbers", "true", "Abcdefgh", false)]
+    [InlineData("RequireSpecialCharacters", "true", "Abcdefg1", false)]
+    [InlineData("RequireSpecialCharacters", "true", "abcdef-1", true)]
+    public void PasswordComplexity_AppliesEachRuleWhenChangingPasswords(string rule, string value, string password, bool accepted)
+    {
+        var strict = portal.Service(("PasswordComplexity:Enabled", "true"), ("PasswordComplexity:" + rule, value));
+        var user = portal.Save(service, portal.NewClientId(), $"complex.{Guid.NewGuid():N}");
+        var response = strict.UpdateUserPassword(Request(new ChangePasswordRequest { ApplicationUserId = user.UserId, Password = password }));
+        Assert.Equal(accepted, response.ResponseData);
+        Assert.Equal(accepted, Login(user.Login!, password) != null);
+    }
+
     [Fact]
     public void Login_ChecksPasswordCredentialsAndEnabledAccount()
     {
