@@ -155,6 +155,16 @@ public class UserProfileServiceTests(PortalFixture portal)
     }
 
     [Fact]
+    public void GetUserCount_CountsOnlyTheGivenClientsUsers()
+    {
+        int first = portal.NewClientId(), second = portal.NewClientId();
+        portal.Save(service, first, $"count{first}.a");
+        portal.Save(service, first, $"count{first}.b");
+        portal.Save(service, second, $"count{second}.a");
+        Assert.Equal((2, 1), (service.GetUserCount(Request(first)).ResponseData, service.GetUserCount(Request(second)).ResponseData));
+    }
+
+    [Fact]
     public void UpdateUserPassword_ByIdAndByUsername()
     {
         var user = portal.Save(service, portal.NewClientId(), "password.one");

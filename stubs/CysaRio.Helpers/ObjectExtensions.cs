@@ -7,13 +7,13 @@ namespace CysaRio.Helpers.Extensions;
 
 public static class ObjectExtensions
 {
-    private static readonly MethodInfo MemberwiseClone =
-        typeof(object).GetMethod(nameof(MemberwiseClone), BindingFlags.Instance | BindingFlags.NonPublic)!;
+    private static readonly MethodInfo CloneMethod =
+        typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic)!;
 
     /// <summary>A new object of the same type with the same field values.</summary>
     public static T Copy<T>(this T source) where T : class
     {
-        return (T)MemberwiseClone.Invoke(source, null)!;
+        return (T)CloneMethod.Invoke(source, null)!;
     }
 
     /// <summary>True when the pattern matches anywhere in the text.</summary>
