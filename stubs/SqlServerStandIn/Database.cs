@@ -93,7 +93,7 @@ public sealed class SqlError(int number, string message, byte severity = 16, byt
 /// <summary>Comparison, arithmetic and conversion of the values held in tables and variables.</summary>
 public static class Values
 {
-    public static bool IsNumber(object? value) => value is int or long or decimal or double or bool;
+    public static bool IsNumber(object? value) => value is int or long or decimal or bool;
 
     /// <summary>Orders two values; null sorts before everything, text compares case-insensitively.</summary>
     public static int Compare(object? left, object? right)

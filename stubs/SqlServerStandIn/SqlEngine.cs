@@ -260,8 +260,13 @@ public sealed class SqlEngine(Database database, Session session, Dictionary<str
                 for (int i = 0; i < row.Length; i++)
                 {
                     if (given[i]) continue;
-                    row[i] = table.Columns[i].IdentitySeed != null ? NextIdentity(table, table.Columns[i]) : Default(table.Columns[i]);
-                    if (table.Columns[i].IdentitySeed != null) session.ScopeIdentity = table.LastIdentity;
+                    if (table.Columns[i].IdentitySeed == null)
+                    {
+                        row[i] = Default(table.Columns[i]);
+                        continue;
+                    }
+                    row[i] = NextIdentity(table, table.Columns[i]);
+                    session.ScopeIdentity = table.LastIdentity;
                 }
                 table.Check(row, null, "INSERT");
                 table.Rows.Add(row);
