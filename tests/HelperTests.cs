@@ -27,6 +27,7 @@ public class HelperTests
         [RequiredIf(Property = nameof(Business), PropertyValue = true)] public string? Company { get; set; }
         [RequiredIf(ConditionMethod = nameof(NeedsTaxId))] public string? TaxId { get; set; }
         [UpperCaseIf(Property = nameof(Business), PropertyValue = true)] public string? Code { get; set; }
+        [ValidateIf(Property = nameof(Business), PropertyValue = true)] public string? Note { get; set; }
         [ValidPhoneNumber] public string? Phone { get; set; }
 
         private static bool NeedsTaxId(Signup signup) => signup.Seats > 10;

@@ -87,6 +87,11 @@ public class UserProfileServiceTests(PortalFixture portal)
         for (int i = 0; i < 3; i++) Assert.Null(Login("lock.one", "wrong", guarded));
         Assert.Null(Login("lock.one", "Secret#1", guarded));
 
+        // Once the lockout period has passed, failures count again and lock the account again.
+        portal.Query("UPDATE Portal.ApplicationUsers SET LockoutStart = DATEADD(MINUTE, -61, SYSDATETIMEOFFSET()) WHERE UserId = @Id", ("@Id", user.UserId));
+        for (int i = 0; i < 3; i++) Assert.Null(Login("lock.one", "wrong", guarded));
+        Assert.Null(Login("lock.one", "Secret#1", guarded));
+
         Assert.Empty(guarded.ClearLockout(Request(user.UserId)).Errors);
         Assert.NotNull(Login("lock.one", "Secret#1", guarded));
         Assert.Throws<ArgumentOutOfRangeException>(() => guarded.ClearLockout(Request(0)));
@@ -216,6 +221,10 @@ public class UserProfileServiceTests(PortalFixture portal)
 
         var status = service.VerifyResetToken(Request(new VerifyTokenRequest { Token = token.Token })).ResponseData.ResponseStatus;
         Assert.Equal(VerifyTokenResponseStatus.Expired, status);
+        var late = service.ProcessPasswordReset(Request(new ResetPasswordRequest { Token = token.Token, Password = "Late#1" }));
+        Assert.Equal(["Unable to verify request token."], late.Errors);
+        Assert.False(late.ResponseData);
+        Assert.Null(Login("reset.old", "Late#1"));
         var fresh = service.RequestPasswordResetToken(Request(new PasswordResetTokenRequest { Username = "reset.old" })).ResponseData.Token!;
         Assert.NotEqual(token.Token, fresh.Token);
     }
@@ -238,13 +247,14 @@ public class UserProfileServiceTests(PortalFixture portal)
         int client = portal.NewClientId();
         var holder = portal.Save(service, client, "dup.one");
         var other = portal.Save(service, client, "dup.two");
-        CheckForDuplicateLoginResponse Check(int userId) =>
+        CheckForDuplicateLoginResponse Check(int? userId) =>
             service.CheckForDuplicateLogin(Request(new CheckForDuplicateLoginRequest { Login = "dup.one", UserId = userId })).ResponseData;
 
         var duplicate = Check(other.UserId);
         Assert.True(duplicate.DuplicateFound);
         Assert.Equal(holder.UserId, duplicate.UserId);
         Assert.False(Check(holder.UserId).DuplicateFound);
+        Assert.Equal((true, holder.UserId), (Check(null).DuplicateFound, Check(null).UserId));
         Assert.Throws<ArgumentNullException>(() => service.CheckForDuplicateLogin(Request(new CheckForDuplicateLoginRequest { Login = " " })));
     }
 }

@@ -41,7 +41,7 @@ namespace CysaRio.Helpers.PortalLogic.Persistence
 
             policy.AbsoluteExpiration = DateTimeOffset.UtcNow.AddMinutes(duration);
 
-            _cache.Add(item, policy);
+            _cache.Set(item, policy);
         }
     }
 }

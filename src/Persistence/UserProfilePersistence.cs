@@ -146,7 +146,7 @@ public class UserProfilePersistence : AbstractPersistence, IUserProfilePersisten
     /// </summary>
     public virtual IApplicationUser? SelectUserById(int userId)
     {
-        string key = WrapKey($"User.{userId}");
+        string key = $"User.{userId}";
         DataTable dt = Provider.SelectApplicationUser(userId, "");
         if (dt.IsNullOrEmpty())
         { 
@@ -169,7 +169,7 @@ public class UserProfilePersistence : AbstractPersistence, IUserProfilePersisten
             return null;
         }
         IApplicationUser item = BuildUserProfile(dt.Rows[0]);
-        string key = WrapKey($"User.{item.UserId}");
+        string key = $"User.{item.UserId}";
         ToCache(key, item);
         return item;
     }
@@ -184,7 +184,7 @@ public class UserProfilePersistence : AbstractPersistence, IUserProfilePersisten
         IApplicationUser item = BuildUserProfile(dt.Rows[0]);
         // This key is built from the email address, not the id, so UpdateUser and the id-based
         // UpdateUserPassword never clear it.
-        string key = WrapKey("User." + item.Email);
+        string key = "User." + item.Email;
         ToCache(key, item);
         return item;
     }
@@ -215,7 +215,7 @@ public class UserProfilePersistence : AbstractPersistence, IUserProfilePersisten
             throw new Exception(nameof(user));
         }
         user.UserId = id;
-        string key = WrapKey($"User.{id}");
+        string key = $"User.{id}";
         ToCache(key, user);
         return id;
     }
@@ -370,7 +370,7 @@ public class UserProfilePersistence : AbstractPersistence, IUserProfilePersisten
             return null;
         }
         IApplicationUser item = BuildUserProfile(dt.Rows[0]);
-        string key = WrapKey($"User.{item.UserId}");
+        string key = $"User.{item.UserId}";
         ToCache(key, item);
         return item;
     }
@@ -391,7 +391,7 @@ public class UserProfilePersistence : AbstractPersistence, IUserProfilePersisten
             return null;
         }
         IApplicationUser item = BuildUserProfile(dt.Rows[0]);
-        string key = WrapKey($"User.{item.UserId}");
+        string key = $"User.{item.UserId}";
         ToCache(key, item);
         return item;
     }

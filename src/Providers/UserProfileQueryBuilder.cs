@@ -82,19 +82,20 @@ namespace CysaRio.Helpers.PortalLogic.Providers
             q.AppendLine();
             q.AppendLine("			--next we increment the attempts (I know this sounds circular, but trust the logic)");
             q.AppendLine("			--this is what starts the polling. But we do not need to update if hte user is already ");
-            q.AppendLine("			--locked out");
+            q.AppendLine("			--locked out, unless that lockout period has passed");
             q.AppendLine("			UPDATE [Portal].[ApplicationUsers]");
             q.AppendLine("			SET    [FailedLoginAttempts] = ISNULL([FailedLoginAttempts], 0) + 1");
             q.AppendLine("				   , [LastFailedAttempt] = GETUTCDATE() ");
             q.AppendLine("			WHERE  [Login] = @Login");
-            q.AppendLine("			AND    ISNULL([IsLockedOut], 0) = 0");
+            q.AppendLine("			AND    (ISNULL([IsLockedOut], 0) = 0 OR [LockoutStart] < DATEADD(MINUTE,-1 * @LockoutPeriod, GETUTCDATE()))");
             q.AppendLine();
             q.AppendLine("			--now, if we are over the threshold, we can lock the user out, if they are not already locked out");
+            q.AppendLine("			--or their lockout period has passed");
             q.AppendLine("			UPDATE [Portal].[ApplicationUsers]");
             q.AppendLine("			SET    [IsLockedOut] = 1");
             q.AppendLine("				   , [LockoutStart] = GETUTCDATE()");
             q.AppendLine("			WHERE  [Login] = @Login");
-            q.AppendLine("			AND    ISNULL([IslockedOut],0) = 0");
+            q.AppendLine("			AND    (ISNULL([IslockedOut],0) = 0 OR [LockoutStart] < DATEADD(MINUTE,-1 * @LockoutPeriod, GETUTCDATE()))");
             q.AppendLine("			AND    [FailedLoginAttempts] > @MaxAttempts;");
             q.AppendLine();
             q.AppendLine("			END;");
@@ -182,7 +183,8 @@ namespace CysaRio.Helpers.PortalLogic.Providers
             q.AppendLine("IF ISNULL(@UserId, 0) = 0");
             q.AppendLine("    SELECT      TOP 1 @UserId = UserId");
             q.AppendLine("    FROM        Portal.ApplicationUsers");
-            q.AppendLine("    WHERE       Login = @Login;");
+            q.AppendLine("    WHERE       Login = @Login");
+            q.AppendLine("    AND         IsDeleted = 0;");
             q.AppendLine();
             q.AppendLine("SELECT       UserId");
             q.AppendLine("            , ClientId");
@@ -446,7 +448,7 @@ namespace CysaRio.Helpers.PortalLogic.Providers
             q.AppendLine("SELECT TOP 1 ISNULL([UserId], 0) as UserId ");
             q.AppendLine("FROM   [Portal].[ApplicationUsers]");
             q.AppendLine("WHERE  ISNULL([IsDeleted], 0) = 0 ");
-            q.AppendLine("AND    [UserId] != ISNULL(@UserId,[UserId])");
+            q.AppendLine("AND    [UserId] != ISNULL(@UserId, 0)");
             q.AppendLine("AND    [Login] = @Login;");
 
             CheckForDuplicateLoginQuery = q.ToString();

@@ -382,17 +382,17 @@ public class UserProfileService : IUserProfileService
         var serviceResponse = new ServiceResponse<bool>();
         try
         {
-            // The token's age is not checked here; only its existence and a matching user are
-            // required.
+            // The token must exist and be within the 20 minutes VerifyResetToken allows, and its
+            // user must exist.
             var passwordResetToken = Persistence.SelectPasswordToken(request.RequestData.Token);
-            if (passwordResetToken == null)
+            if (passwordResetToken == null || DateTimeOffset.Now > passwordResetToken.DateAdded.ToUniversalTime().AddMinutes(20))
             {
                 serviceResponse.AddError("Unable to verify request token.");
                 serviceResponse.ResponseData = false;
                 return serviceResponse;
             }
-            // Both a missing token and a missing user give the same message, so the reply does not
-            // tell which one failed.
+            // A missing or expired token and a missing user give the same message, so the reply
+            // does not tell which one failed.
             var applicationUser = Persistence.SelectUserByLoginName(passwordResetToken.Username);
             if (applicationUser == null)
             {

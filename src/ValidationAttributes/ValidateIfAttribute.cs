@@ -63,5 +63,9 @@ namespace CysaRio.Helpers.PortalLogic.ValidationAttributes
 
             return result;
         }
+
+        // The base check that IsValid above defers to: a plain ValidateIf adds no rule of its own,
+        // and a subclass overrides this with its rule.
+        public override bool IsValid(object? value) => true;
     }
 }
