@@ -322,7 +322,8 @@ namespace CysaRio.Helpers.PortalLogic.Providers
             q.AppendLine("  ELSE  ");
             q.AppendLine("   SELECT @UserId = UserId   ");
             q.AppendLine("   FROM   Portal.ApplicationUsers WITH (NOLOCK)  ");
-            q.AppendLine("   WHERE  [Login] = @Username;  ");
+            q.AppendLine("   WHERE  [Login] = @Username  ");
+            q.AppendLine("   AND    [IsDeleted] = 0;  ");
             q.AppendLine("  ");
             q.AppendLine(" IF @UserId IS NULL  ");
             q.AppendLine("  THROW 51000, 'Unable to locate user', 1;  ");
