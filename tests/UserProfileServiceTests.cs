@@ -254,7 +254,8 @@ public class UserProfileServiceTests(PortalFixture portal)
         Assert.True(duplicate.DuplicateFound);
         Assert.Equal(holder.UserId, duplicate.UserId);
         Assert.False(Check(holder.UserId).DuplicateFound);
-        Assert.Equal((true, holder.UserId), (Check(null).DuplicateFound, Check(null).UserId));
+        var withoutId = Check(null);
+        Assert.Equal((true, holder.UserId), (withoutId.DuplicateFound, withoutId.UserId));
         Assert.Throws<ArgumentNullException>(() => service.CheckForDuplicateLogin(Request(new CheckForDuplicateLoginRequest { Login = " " })));
     }
 }
