@@ -47,8 +47,8 @@ namespace CysaRio.Helpers.PortalLogic.Builders
             using (SqlConnection connection = new SqlConnection(this.ConnectionString))
             {
                 SqlCommand command = new SqlCommand(query, connection);
-                command.Parameters.AddWithValue("@TableName", (object)tableName);
-                command.Parameters.AddWithValue("@TableSchema", (object)tableSchema);
+                command.Parameters.AddWithValue("@TableName", tableName);
+                command.Parameters.AddWithValue("@TableSchema", tableSchema);
 
                 connection.Open();
                 // The query always returns 1 or 0, so the cast to int holds.
@@ -141,8 +141,8 @@ namespace CysaRio.Helpers.PortalLogic.Builders
             using (SqlConnection connection = new SqlConnection(this.ConnectionString))
             {
                 SqlCommand command = new SqlCommand(query, connection);
-                command.Parameters.AddWithValue("@TableName", (object)tableName);
-                command.Parameters.AddWithValue("@TableSchema", (object)tableSchema);
+                command.Parameters.AddWithValue("@TableName", tableName);
+                command.Parameters.AddWithValue("@TableSchema", tableSchema);
 
                 connection.Open();
                 SqlDataReader reader = command.ExecuteReader();

@@ -345,7 +345,7 @@ public class UserProfilePersistence : AbstractPersistence, IUserProfilePersisten
 
     public virtual int UserCount(int clientId)
     {
-        return (int)Provider.GetUserCount(clientId);
+        return Provider.GetUserCount(clientId);
     }
 
     public virtual void DeleteUser(int userId)
@@ -355,7 +355,7 @@ public class UserProfilePersistence : AbstractPersistence, IUserProfilePersisten
 
     public int CheckForDuplicateLogin(string loginName, int? userId)
     {
-        return (int)Provider.CheckForDuplicateLogin(loginName, userId);
+        return Provider.CheckForDuplicateLogin(loginName, userId);
     }
 
     public IApplicationUser? SelectUserByCredentials(string login, string password)
