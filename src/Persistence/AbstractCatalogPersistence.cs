@@ -22,9 +22,7 @@ namespace CysaRio.Helpers.PortalLogic.Persistence
 
         public List<T> GetCatalog<T>(Func<DataTable> layerMethod, Func<DataRow, T> builderMethod, string key) where T : ICatalogItem
         {
-            string cacheKey = key;
-
-            List<T> cached = FromCache<List<T>>(cacheKey);
+            List<T> cached = FromCache<List<T>>(key);
 
             if (cached != null)
                 return cached;
@@ -38,7 +36,7 @@ namespace CysaRio.Helpers.PortalLogic.Persistence
                 .Select(row => builderMethod.Invoke(row))
                 .ToList();
 
-            ToCache(cacheKey, cached);
+            ToCache(key, cached);
 
             return cached;
         }

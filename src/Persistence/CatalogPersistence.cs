@@ -17,7 +17,7 @@ namespace CysaRio.Helpers.PortalLogic.Persistence
     {
         private ICatalogProvider CatalogProvider;
         protected override int DefaultCacheDuration => 30;
-        protected override string CacheRegion => "" + "{65B71252-4AAF-4CF5-A580-33C693B555E9}" + "";
+        protected override string CacheRegion => "{65B71252-4AAF-4CF5-A580-33C693B555E9}";
 
         public CatalogPersistence(ICacheProvider cacheProvider,
                                 ICatalogProvider catalogProvider)
@@ -28,11 +28,9 @@ namespace CysaRio.Helpers.PortalLogic.Persistence
 
         public List<T> GetCatalog<T>(Func<DataTable> layerMethod, Func<DataRow, T> builderMethod, string key) where T : ICatalogItem
         {
-            string cacheKey = key;
-
             // A cache hit returns the stored list itself, so callers share one instance and
             // changes to it persist.
-            List<T>  items = FromCache<List<T>>(cacheKey);
+            List<T>  items = FromCache<List<T>>(key);
             if (items != null)
             {
                 return items;
@@ -51,7 +49,7 @@ namespace CysaRio.Helpers.PortalLogic.Persistence
             items = table.AsEnumerable()
                             .Select(row => builderMethod.Invoke(row))
                             .ToList();
-            ToCache(cacheKey, items);
+            ToCache(key, items);
             return items; 
         }
 

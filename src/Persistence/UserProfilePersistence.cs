@@ -279,9 +279,7 @@ public class UserProfilePersistence : AbstractPersistence, IUserProfilePersisten
     /// </summary>
     public virtual PageSet<IApplicationUser> PageApplicationUsers(int clientId, int page, int pageSize, bool isAdmin, SortByType sortBy = SortByType.None)
     {
-        DataTable dt;
-        int totalRows;
-        dt = Provider.PageApplicationUsers(page, pageSize, clientId, isAdmin, (int)sortBy, out totalRows);
+        DataTable dt = Provider.PageApplicationUsers(page, pageSize, clientId, isAdmin, (int)sortBy, out int totalRows);
         if (dt.IsNullOrEmpty())
         {
             return null;

@@ -192,9 +192,7 @@ public class UserProfileService : IUserProfileService
         var serviceResponse = new ServiceResponse<int>();
         try
         {
-            var siteId = request.RequestData;
-            var userCount = Persistence.UserCount(siteId);
-            serviceResponse.ResponseData = userCount;
+            serviceResponse.ResponseData = Persistence.UserCount(request.RequestData);
         }
         catch (Exception ex)
         {

@@ -36,10 +36,8 @@ namespace CysaRio.Helpers.PortalLogic.ValidationAttributes
                 // The model is passed both as the target and as the argument, so static and
                 // instance methods with one parameter both work. A non-bool result is treated as
                 // not required.
-                var isValid = (method.Invoke(validationContext.ObjectInstance, new[] { validationContext.ObjectInstance }) is bool isRequired && isRequired)
+                return (method.Invoke(validationContext.ObjectInstance, new[] { validationContext.ObjectInstance }) is bool isRequired && isRequired)
                     ? base.IsValid(value, validationContext) : ValidationResult.Success;
-
-                return isValid;
             }
 
             if (string.IsNullOrEmpty(Property))
@@ -64,9 +62,7 @@ namespace CysaRio.Helpers.PortalLogic.ValidationAttributes
                 return ValidationResult.Success;
             }
 
-            var result = base.IsValid(value, validationContext);
-
-            return result;
+            return base.IsValid(value, validationContext);
         }
         public override bool IsValid(object? value)
         {

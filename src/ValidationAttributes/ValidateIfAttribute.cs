@@ -32,10 +32,8 @@ namespace CysaRio.Helpers.PortalLogic.ValidationAttributes
 
                 // The model is passed as both target and argument. A non-bool result skips
                 // validation.
-                var isValid = (method.Invoke(validationContext.ObjectInstance, new[] { validationContext.ObjectInstance }) is bool isRequired && isRequired)
+                return (method.Invoke(validationContext.ObjectInstance, new[] { validationContext.ObjectInstance }) is bool isRequired && isRequired)
                     ? base.IsValid(value, validationContext) : ValidationResult.Success;
-
-                return isValid;
             }
 
             if (string.IsNullOrEmpty(Property))
@@ -59,9 +57,7 @@ namespace CysaRio.Helpers.PortalLogic.ValidationAttributes
                 return ValidationResult.Success;
             }
 
-            var result = base.IsValid(value, validationContext);
-
-            return result;
+            return base.IsValid(value, validationContext);
         }
 
         // The base check that IsValid above defers to: a plain ValidateIf adds no rule of its own,
