@@ -19,9 +19,9 @@ public class UserProfilePersistence : AbstractPersistence, IUserProfilePersisten
     protected override int DefaultCacheDuration => 5;
     protected IUserProfileProvider Provider { get; set; }
 
-    public UserProfilePersistence(ICacheProvider cacheProvider, IUserProfileProvider _provider) : base(cacheProvider)
+    public UserProfilePersistence(ICacheProvider cacheProvider, IUserProfileProvider provider) : base(cacheProvider)
     {
-        Provider = _provider;
+        Provider = provider;
     }
 
     /// <summary>

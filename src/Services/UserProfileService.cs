@@ -163,13 +163,13 @@ public class UserProfileService : IUserProfileService
             var login = request.RequestData.Login;
             // A positive id wins over the login; with no id and no login the lookup runs with an
             // empty string.
-            var copy = request.RequestData.AppUserId > 0
+            var user = request.RequestData.AppUserId > 0
                 ? Persistence.SelectUserById(request.RequestData.AppUserId)
                 : Persistence.SelectUserByLoginName(login ?? string.Empty);
             // When nothing is found ResponseData stays at its default and no error is added.
-            if (copy != null)
+            if (user != null)
             {
-                serviceResponse.ResponseData = copy;
+                serviceResponse.ResponseData = user;
             }
         }
         catch (Exception ex)
@@ -214,27 +214,27 @@ public class UserProfileService : IUserProfileService
 
         // A null RequestData is not checked here and fails on the UserId read below, ending up as
         // a logged error.
-        var copy = request.RequestData;
+        var user = request.RequestData;
 
         var serviceResponse = new ServiceResponse<IApplicationUser>();
         try
         {
             // Complexity is checked only for new users (UserId 0); saving an existing user never
             // checks the password.
-            if (copy.UserId == 0)
+            if (user.UserId == 0)
             {
                 if (Options.PasswordComplexity?.Enabled ?? false)
                 {
                     var checker = new PasswordComplexityChecker(Options.PasswordComplexity!);
-                    if (!checker.CheckPassword(copy.Password))
+                    if (!checker.CheckPassword(user.Password))
                     {
                         serviceResponse.AddError("Password does not satisfy password complexity rules.");
                         return serviceResponse;
                     }
                 }
             }
-            Persistence.SaveUser(copy);
-            serviceResponse.ResponseData = copy;
+            Persistence.SaveUser(user);
+            serviceResponse.ResponseData = user;
         }
         catch (DuplicateCredentialsException)
         {
@@ -272,7 +272,7 @@ public class UserProfileService : IUserProfileService
         try
         {
             var password = request.RequestData.Password!;
-            var user = request.RequestData.ApplicationUserId;
+            var userId = request.RequestData.ApplicationUserId;
             var userName = request.RequestData.Username!;
             var forceReset = request.RequestData.ForceReset;
             if (Options.PasswordComplexity?.Enabled ?? false)
@@ -286,9 +286,9 @@ public class UserProfileService : IUserProfileService
 
             }
             // The id takes precedence; the username is used only when no positive id is given.
-            if (user > 0)
+            if (userId > 0)
             {
-                Persistence.UpdateUserPassword(password, user, forceReset);
+                Persistence.UpdateUserPassword(password, userId, forceReset);
             }
             else
             {
