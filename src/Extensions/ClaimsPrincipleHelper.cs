@@ -17,7 +17,7 @@ public static class ClaimsPrincipleHelper
         {
             return 0;
         }
-        string value = user.Claims.FirstOrDefault(claim => claim.Type == System.Security.Claims.ClaimTypes.NameIdentifier)?.Value ?? "0";
+        string value = user.Claims.FirstOrDefault(claim => claim.Type == ClaimTypes.NameIdentifier)?.Value ?? "0";
         return int.TryParse(value, out int id) ? id : 0;
     }
 

@@ -88,7 +88,7 @@ public class UserProfileService : IUserProfileService
             {
                 // A found but disabled user is reported as an error and User is left null on the
                 // response.
-                if (!persistedUser?.IsEnabled ?? false)
+                if (!persistedUser.IsEnabled)
                 {
                     serviceResponse.AddError("Account not enabled.");
                     return serviceResponse;
